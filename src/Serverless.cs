@@ -54,9 +54,8 @@ namespace Belvizo {
 				});
 			}
 
-			// Lengths are UTF-16 character counts, not byte counts, so non-ASCII text gives a
-			// length that differs from the marshalled byte size.
-			return BelvizoLoader.CheckRequest(request, request.Length, contextString, contextString.Length) != 0;
+			// Lengths are the byte counts of the UTF-8 text that the runtime receives.
+			return BelvizoLoader.CheckRequest(request, Encoding.UTF8.GetByteCount(request), contextString, Encoding.UTF8.GetByteCount(contextString)) != 0;
 		}
 
 		/// <summary>Internal static method used to pass response back to the caller, optionally allowing the users to customize the response.</summary>
@@ -69,9 +68,8 @@ namespace Belvizo {
 
 			if (response != null) {
 				if (typeof(Stream).IsAssignableFrom(typeof(Response))) {
-					// The raw variable text becomes the stream body; non-ASCII characters are
-					// replaced by the ASCII encoder.
-					output = (Response)(object)new MemoryStream(Encoding.ASCII.GetBytes(response));
+					// The raw variable text becomes the stream body, encoded as UTF-8.
+					output = (Response)(object)new MemoryStream(Encoding.UTF8.GetBytes(response));
 				} else {
 					// Parse errors are swallowed so a bad setting still blocks the call instead of
 					// throwing.
