@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Amazon.Lambda.Core;
@@ -27,7 +26,7 @@ namespace Belvizo {
 		static bool ShouldPrevent<Event>(Event requestEvent, ILambdaContext context) {
 			// A null event is sent as "{}"; a stream is read as text, anything else is serialized
 			// to JSON.
-			var request = (object)requestEvent == null ? "{}" : ((object)requestEvent is Stream ? ((Func<string>)(() => {
+			var request = requestEvent == null ? "{}" : (requestEvent is Stream ? ((Func<string>)(() => {
 				var stream = (Stream)(object)requestEvent;
 				string body;
 
