@@ -58,7 +58,7 @@ namespace Belvizo {
 		}
 
 		/// <summary>Internal static method used to pass response back to the caller, optionally allowing the users to customize the response.</summary>
-		/// <returns>Response based on the <see cref="Response"/> generic type, attempted from TW_CUSTOM_RESPONSE if it exits.</returns>
+		/// <returns>Response based on the <see cref="Response"/> generic type, attempted from TW_CUSTOM_RESPONSE if it exists.</returns>
 		static Response PreventResponse<Response>() {
 			// With no TW_CUSTOM_RESPONSE, or JSON that fails to parse, the caller gets
 			// default(Response), which is null for reference types.
@@ -85,7 +85,7 @@ namespace Belvizo {
 		/// <summary>Handles a Handler method invocation by checking Belvizo decision first and then invoking the original handler.</summary>
 		/// <param name="requestEvent">Event passed to function's handler.</param>
 		/// <param name="context">Lambda <see cref="ILambdaContext"/> provided to function's handler.</param>
-		/// <returns>If Belvizo DENY, it returns value specified by environment variable TW_CUSTOM_RESPONSE, otherwise the result from handler>.</returns>
+		/// <returns>If Belvizo DENY, it returns value specified by environment variable TW_CUSTOM_RESPONSE, otherwise the result from handler.</returns>
 		public static Response Handler<Event, Response>(Func<Event, ILambdaContext, Response> originalHandler, Event requestEvent, ILambdaContext context) {
 			return ShouldPrevent(requestEvent, context) ? PreventResponse<Response>() : originalHandler(requestEvent, context);
 		}
